@@ -1,0 +1,19 @@
+namespace ZalleVan;
+
+using Utils;
+using HarmonyLib;
+using UnityEngine;
+
+[HarmonyPatch(typeof(ZNet), "Disconnect")]
+public abstract class RemoveDisconnectedPeerFromVerified
+{
+    static void Prefix(ZNetPeer peer, ref ZNet __instance)
+    {
+        var isDedicatedRPC = __instance.IsServer(); // This is a check to see if the game is running in server mode.
+        if (!isDedicatedRPC)
+            return;
+        
+        Debug.LogWarning($"Removing DC'd peer index from list");
+        RpcHandlers._validatedPeers.Remove(peer.m_rpc);
+    }
+}
