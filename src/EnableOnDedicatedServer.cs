@@ -1,6 +1,5 @@
 namespace ZalleVan;
 
-using Utils;
 using HarmonyLib;
 using UnityEngine;
 

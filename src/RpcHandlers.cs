@@ -2,10 +2,8 @@ namespace ZalleVan;
 
 using System.Collections.Generic;
 using System.Linq;
-using Interface;
 using HarmonyLib;
 using UnityEngine;
-using Utils;
 using Patches;
 
 public abstract class RpcHandlers

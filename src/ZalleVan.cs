@@ -17,7 +17,7 @@ namespace ZalleVan
     [BepInPlugin("ZalleVan", "ZalleVan", "1.0.0")]
     public class ZalleVan : BaseUnityPlugin
     {
-        public const string version = "1.0.0";
+        public const string MOD_VERSION = "1.0.0";
         private static List<string> pluginIds = new List<string>();
         private static bool antiCheatEnabled = false;
         private static bool cheatDetected = false;
@@ -70,7 +70,9 @@ namespace ZalleVan
 
         private void Awake()
         {
-            Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly(), null);
+            new Harmony("ZalleVan").PatchAll(Assembly.GetExecutingAssembly());
+            logger = Logger;
+            AntiCheatConfig.AntiCheatENABLED = Config.Bind("General", "AntiCheatENABLED", true, "Turns the anti-cheat on or off.");
             antiCheatEnabled = AntiCheatConfig.AntiCheatENABLED.Value;
             Process[] processesByName = Process.GetProcessesByName("valheim");
             gameRootPath = Paths.GameRootPath;
@@ -137,6 +139,11 @@ namespace ZalleVan
                     }
                 }
             }
+        }
+
+        public static void LogInfo(string s)
+        {
+            logger.LogInfo(s);
         }
 
         private static void print(string s)
