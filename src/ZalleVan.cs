@@ -209,8 +209,8 @@ namespace ZalleVan
             // and then the caller's message, with no separators in between.
             string text3 = string.Concat(text, " with an ID of: " + playerID, " has possibly logged onto your server and possibly used a hack or cheat. Their local-client added a line to the console which could possibly be text which is invisible when calling them out. This line is unmodified and is below this line. Keep in mind the text is either extremely small or is invisible text. Investigate them to see if they are likely to be using noclip/debugflight/ghostmode/god/freecam or another cheat to edit menu parameters, or it could be a false positive. Are they dead/avoiding you/suspicious from behind a wall and won't fight you to find if there may be a hack? Are they not using the console command \"Tell\"? Are they showing invisible text in a tell message? Take their name and submit them to the Valheim Community website for review if you so chose. The text they added to your console in red is as follows: ", text2, s);
             zPackage.Write(text3);
-            // The message is routed to the server peer as a ChatMessage RPC.
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "ChatMessage", new object[1] { zPackage });
+            // The message is routed to the server peer, which posts it to its webhook.
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RPC_SendMessage", new object[1] { zPackage });
         }
 
         private void LateUpdate()
