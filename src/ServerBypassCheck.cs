@@ -6,7 +6,6 @@ using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using Utils;
 
 [HarmonyPatch]
 public partial class ServerBypassCheck
@@ -50,7 +49,7 @@ public partial class ServerBypassCheck
             ZPackage zpackage = new ZPackage();
             string text = pkg.ReadString().ToLower();
             string[] array = text.ToLower().Split(new char[] { ':' });
-            List<string> anticheatEngineDLLS = File.ReadAllLines(Paths.ConfigPath + "/AnticheatEngineDLLS.txt").ToList();
+            List<string> anticheatEngineDLLS = ZalleVan.listDLL;
             for (int i = 0; i < array.Length; i++)
             {
                 string a = array[i];

@@ -106,10 +106,9 @@ namespace ZalleVan
                 foreach (string item in pluginFiles)
                 {
                     string text = item.ToLower();
-                    // Adding one to the index of "plugins\\" leaves a leading "lugins\\" in the
-                    // stored name. For "c:\\g\\bepinex\\plugins\\a.dll" the result is
-                    // "lugins\\a.dll".
-                    int num = text.IndexOf("plugins\\") + 1;
+                    // The stored name is the path below the plugins folder: for
+                    // "c:\\g\\bepinex\\plugins\\a.dll" the result is "a.dll".
+                    int num = (Paths.GameRootPath + "\\BepInEx\\plugins\\").Length;
                     foundDLLs = text.Substring(num, text.Length - num);
                     clientFoundDLLs.Add(foundDLLs);
                     // Each plugin file is read with Mono.Cecil as metadata only, so its types can
