@@ -12,9 +12,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
+        public BepInPlugin(string guid, string name, string version)
         {
-            this.GUID = GUID;
+            GUID = guid;
         }
 
         public string GUID { get; }
@@ -80,7 +80,7 @@ namespace BepInEx.Configuration
             Value = value;
         }
 
-        public T Value { get; set; }
+        public T Value { get; }
     }
 
     // A .cfg file of "key = value" lines under [section] headers.

@@ -57,7 +57,6 @@ public class Talker
 {
     public enum Type
     {
-        Whisper,
         Normal
     }
 }

@@ -70,8 +70,7 @@ public static class Application
 
 public enum CursorLockMode
 {
-    None,
-    Locked
+    None
 }
 
 public static class Cursor
@@ -116,13 +115,11 @@ public struct Color
 
 public enum FontStyle
 {
-    Normal,
     Bold
 }
 
 public enum TextAnchor
 {
-    UpperLeft,
     MiddleCenter
 }
 
