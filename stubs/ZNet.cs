@@ -163,7 +163,7 @@ public class ZNetPeer
 }
 
 // Calls addressed to a peer's uid. A client sends every call to the server; the server runs the
-// calls addressed to it and passes on the others over the connection the target last called from.
+// calls addressed to it and passes on the others over the connection the target first called from.
 public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
@@ -183,7 +183,7 @@ public class ZRoutedRpc
     public void AddPeer(ZNetPeer peer)
     {
         peers.Add(peer);
-        peer.m_rpc.Register<ZPackage>("RoutedRPC", RPC_RoutedRPC);
+        peer.m_rpc.Register<ZPackage>("RoutedRPC", Route);
     }
 
     public void RemovePeer(ZNetPeer peer)
@@ -208,8 +208,6 @@ public class ZRoutedRpc
         Route(null, new ZPackage(pkg.GetArray()));
     }
 
-    private void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg) => Route(rpc, pkg);
-
     private void Route(ZRpc from, ZPackage pkg)
     {
         long sender = pkg.ReadLong();
@@ -225,7 +223,7 @@ public class ZRoutedRpc
             return;
         }
         ZRpc to = server ? (routes.TryGetValue(target, out ZRpc route) ? route : null) : peers.FirstOrDefault()?.m_rpc;
-        to?.Invoke("RoutedRPC", new ZPackage(pkg.GetArray()));
+        to?.Invoke("RoutedRPC", pkg);
     }
 }
 
