@@ -239,9 +239,16 @@ namespace ZalleVan
                     MSG("Blocked assembly loaded: " + assembly.FullName);
                 }
                 // Only the first module of each assembly has its types loaded. GetTypes throws if
-                // any type in that module cannot be loaded.
+                // any type in that module cannot be loaded, as when a dependency is missing; the
+                // pass then goes on to the next assembly.
                 Module module = assembly.Modules.ToArray()[0];
-                module.GetTypes();
+                try
+                {
+                    module.GetTypes();
+                }
+                catch (Exception)
+                {
+                }
             }
 
             Process[] array = Process.GetProcesses();

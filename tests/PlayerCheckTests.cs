@@ -1,7 +1,9 @@
 namespace ZalleVan.Tests;
 
+using System;
 using System.IO;
 using Example;
+using Mono.Cecil;
 using UnityEngine;
 using Xunit;
 
@@ -49,6 +51,7 @@ public class PlayerCheckTests : GameTest
     public void GodModeIsReportedToTheWebhookAndTheClientIsBlocked()
     {
         Server server = StartServer(GameRoot());
+        LoadAssemblyWithATypeThatCannotLoad();
         ZalleVan plugin = Join(GameRoot(), "Alice", "god");
         ScanUntilReported(plugin, server, "God mode detected.");
         Assert.Contains("Alice with an ID of: ", server.Log);
@@ -67,6 +70,18 @@ public class PlayerCheckTests : GameTest
         Settle(plugin);
         Assert.DoesNotContain("[Discord]", server.Log);
         Assert.True(Player.m_localPlayer.GetComponent<PlayerController>().enabled);
+    }
+
+    // As mods often bring: a type whose base lives in an assembly that isn't there.
+    private static void LoadAssemblyWithATypeThatCannotLoad()
+    {
+        var broken = AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition("Broken", new Version()), "Broken", ModuleKind.Dll);
+        var missing = new AssemblyNameReference("Missing", new Version());
+        broken.MainModule.AssemblyReferences.Add(missing);
+        broken.MainModule.Types.Add(new TypeDefinition("Broken", "Derived", TypeAttributes.Public, new TypeReference("Missing", "Base", broken.MainModule, missing)));
+        var image = new MemoryStream();
+        broken.Write(image);
+        System.Reflection.Assembly.Load(image.ToArray());
     }
 
     // Runs frames until the server's webhook has the report and the client has quit.
