@@ -113,7 +113,17 @@ namespace ZalleVan
                     clientFoundDLLs.Add(foundDLLs);
                     // Each plugin file is read with Mono.Cecil as metadata only, so its types can
                     // be inspected without loading the assembly.
-                    AssemblyDefinition assemblyDefinition = AssemblyDefinition.ReadAssembly(item, TypeLoader.ReaderParameters);
+                    // A file that is not a managed assembly, such as a native DLL, has no types
+                    // to read and is passed over.
+                    AssemblyDefinition assemblyDefinition;
+                    try
+                    {
+                        assemblyDefinition = AssemblyDefinition.ReadAssembly(item, TypeLoader.ReaderParameters);
+                    }
+                    catch (BadImageFormatException)
+                    {
+                        continue;
+                    }
                     foreach (TypeDefinition tD in assemblyDefinition.MainModule.Types)
                     {
                         // Only attributes placed directly on each top-level type count here,
@@ -136,6 +146,7 @@ namespace ZalleVan
                             logger.LogError("Error while getting BepInEx plugin attributes.");
                         }
                     }
+                    assemblyDefinition.Dispose();
                 }
             }
         }

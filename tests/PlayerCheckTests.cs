@@ -39,7 +39,7 @@ public class PlayerCheckTests : GameTest
         Settle(Join(clean, "Carol"));
         Assert.False(ZalleVan.bannedDLL);
 
-        string cheating = GameRoot();
+        string cheating = GameRoot("BepInEx/plugins/Native.dll", "MZ");
         AddPlugin(cheating, "Blocked.dll");
         ZalleVan plugin = Join(cheating, "Alice");
         Until(() => ZalleVan.bannedDLL, () => Program.Frame(plugin));
