@@ -32,7 +32,7 @@ public partial class ServerBypassCheck
         {
             ZPackage zpackage3 = new ZPackage();
             zpackage3.Write("Bad request");
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RPC_ReqBadRequestMsg", new object[]
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RPC_RespBadRequestMsg", new object[]
             {
                 zpackage3
             });

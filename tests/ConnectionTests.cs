@@ -41,7 +41,7 @@ public class ConnectionTests : GameTest
 
         var stranger = new RawPeer(server.Port, null);
         stranger.Routed("RPC_ReqSyncBypassCheck");
-        Until(() => stranger.Received.Contains("RPC_ReqBadRequestMsg"), stranger.Update);
+        Until(() => stranger.Received.Contains("RPC_RespBadRequestMsg"), stranger.Update);
         Assert.DoesNotContain("RPC_RespWebhookData", stranger.Received);
     }
 
