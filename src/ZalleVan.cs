@@ -94,9 +94,9 @@ namespace ZalleVan
                 {
                     File.WriteAllText(Paths.GameRootPath + "\\BepInEx\\config\\Sinai.DisableCheats.cfg", "https://server.example/rules");
                 }
-                // Each line is lowercased so that later comparisons against lowercased file names
-                // ignore case.
-                listDLL = File.ReadAllLines(Paths.GameRootPath + "\\BepInEx\\config\\Renberex.ZalleVan.cfg").Select((string l) => l.ToLower()).ToList();
+                // Each line is lowercased and trimmed so that later comparisons against lowercased,
+                // trimmed file names ignore case and surrounding spaces.
+                listDLL = File.ReadAllLines(Paths.GameRootPath + "\\BepInEx\\config\\Renberex.ZalleVan.cfg").Select((string l) => l.ToLower().Trim()).ToList();
                 link = File.ReadAllText(Paths.GameRootPath + "\\BepInEx\\config\\Sinai.DisableCheats.cfg");
             }
             if (antiCheatEnabled)
