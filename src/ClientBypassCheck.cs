@@ -66,11 +66,11 @@ public class ClientBypassCheck
         if (sender != ZRoutedRpc.instance.GetServerPeerID() || pkg == null || pkg.Size() <= 0)
             return;
 
-        // Both values must be read in this order even when the flag is false, since they follow
+        // Both values must be read in this order even when isBlocked is false, since they follow
         // the package's field order.
-        bool flag = pkg.ReadBool();
+        bool isBlocked = pkg.ReadBool();
         string dllUsed = pkg.ReadString();
-        if (!flag)
+        if (!isBlocked)
             return;
 
         // The library name is kept only when the server reports it as forbidden.
@@ -83,13 +83,13 @@ public class ClientBypassCheck
         if (sender != ZRoutedRpc.instance.GetServerPeerID() || pkg == null || pkg.Size() <= 0)
             return;
 
-        string playerName = pkg.ReadString();
-        // An empty name shows no chat line.
-        if (playerName != "")
+        string message = pkg.ReadString();
+        // An empty message shows no chat line.
+        if (message != "")
         {
             Chat.m_instance.AddString(
                 _7._2("Ͷ"),
-                _7._2("Ν") + playerName + _7._2("Σ"), Talker.Type.Normal);
+                _7._2("Ν") + message + _7._2("Σ"), Talker.Type.Normal);
         }
     }
 }

@@ -10,8 +10,8 @@ public class RPC
     [HarmonyPatch(typeof(Game), nameof(Game.Start))]
     public static void Start_Prefix()
     {
-        var isDedicatedServer = ZNet.m_isServer; // This is a check to see if the game is running in server mode.
-        if (isDedicatedServer) // If true, we know the game is running in server mode so we don't need to run the client code.
+        var isServer = ZNet.m_isServer; // This is a check to see if the game is running in server mode.
+        if (isServer) // If true, we know the game is running in server mode so we don't need to run the client code.
             return;
 
         Debug.Log("Registering client RPCs");
@@ -43,7 +43,7 @@ public class RPC
         
         if (ZRoutedRpc.instance != null)
         {
-            ZPackage pkg1 = new ZPackage();
+            ZPackage pkg = new ZPackage();
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RPC_ReqSyncBypassCheck", new ZPackage());
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RPC_ReqBypassCheck", new ZPackage()); // Invoke the RPC to request the anti-cheat bypass check.
             Debug.LogWarning("[Client]");
@@ -54,8 +54,8 @@ public class RPC
                 Debug.LogWarning(clientvalues.Trim());
                 clientString = clientString + ":" + clientvalues.Trim();
             }
-            pkg1.Write(clientString);
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RPC_ReqLoadedDLLs", pkg1); // Invoke the RPC to request the list of loaded DLLs.
+            pkg.Write(clientString);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RPC_ReqLoadedDLLs", pkg); // Invoke the RPC to request the list of loaded DLLs.
         }
     }
 }

@@ -8,8 +8,8 @@ public abstract class RemoveDisconnectedPeerFromVerified
 {
     static void Prefix(ZNetPeer peer, ref ZNet __instance)
     {
-        var isDedicatedRPC = __instance.IsServer(); // This is a check to see if the game is running in server mode.
-        if (!isDedicatedRPC)
+        var isServer = __instance.IsServer(); // This is a check to see if the game is running in server mode.
+        if (!isServer)
             return;
         
         Debug.LogWarning($"Removing DC'd peer index from list");

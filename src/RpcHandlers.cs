@@ -16,9 +16,9 @@ public abstract class RpcHandlers
     
     public static void RPC_Renberex_AntiCheat_Version(ZRpc rpc, ZPackage pkg)
     {
-        string serverModVersion = pkg.ReadString();
-        Debug.LogWarning($"Received version from peer: ({serverModVersion})");
-        var versionCheck = serverModVersion == ZalleVan.MOD_VERSION;
+        string peerModVersion = pkg.ReadString();
+        Debug.LogWarning($"Received version from peer: ({peerModVersion})");
+        var versionCheck = peerModVersion == ZalleVan.MOD_VERSION;
         if (!versionCheck)
         {
             if (ZNet.instance.IsServer())

@@ -8,8 +8,8 @@ public class ServerPatch
     [HarmonyPatch(typeof(Game), nameof(Game.Start))]
     public static void Prefix()
     {
-        bool isDedicatedServer = ZNet.m_isServer;
-        if (isDedicatedServer)
+        bool isServer = ZNet.m_isServer;
+        if (isServer)
         {
             if (ZRoutedRpc.instance != null)
             {

@@ -103,13 +103,13 @@ namespace ZalleVan
             {
                 // All subfolders are searched, so plugins inside nested folders are included.
                 pluginFiles = Directory.GetFiles(Paths.GameRootPath + "\\BepInEx\\plugins", "*.dll", SearchOption.AllDirectories).ToList();
-                foreach (string item in pluginFiles)
+                foreach (string pluginFile in pluginFiles)
                 {
-                    string text = item.ToLower();
+                    string lowerPath = pluginFile.ToLower();
                     // The stored name is the path below the plugins folder: for
                     // "c:\\g\\bepinex\\plugins\\a.dll" the result is "a.dll".
-                    int num = (Paths.GameRootPath + "\\BepInEx\\plugins\\").Length;
-                    foundDLLs = text.Substring(num, text.Length - num);
+                    int pluginsPathLength = (Paths.GameRootPath + "\\BepInEx\\plugins\\").Length;
+                    foundDLLs = lowerPath.Substring(pluginsPathLength);
                     clientFoundDLLs.Add(foundDLLs);
                     // Each plugin file is read with Mono.Cecil as metadata only, so its types can
                     // be inspected without loading the assembly.
@@ -118,7 +118,7 @@ namespace ZalleVan
                     AssemblyDefinition assemblyDefinition;
                     try
                     {
-                        assemblyDefinition = AssemblyDefinition.ReadAssembly(item, TypeLoader.ReaderParameters);
+                        assemblyDefinition = AssemblyDefinition.ReadAssembly(pluginFile, TypeLoader.ReaderParameters);
                     }
                     catch (BadImageFormatException)
                     {
@@ -138,8 +138,8 @@ namespace ZalleVan
                             // The id takes the form "guid/name/version", built from the first
                             // three constructor arguments of BepInPlugin. A failure on one type is
                             // logged and the loop moves on to the next type.
-                            string item2 = string.Format("{0}/{1}/{2}", bepInPlugin.ConstructorArguments[0].Value, bepInPlugin.ConstructorArguments[1].Value, bepInPlugin.ConstructorArguments[2].Value);
-                            pluginIds.Add(item2);
+                            string pluginId = string.Format("{0}/{1}/{2}", bepInPlugin.ConstructorArguments[0].Value, bepInPlugin.ConstructorArguments[1].Value, bepInPlugin.ConstructorArguments[2].Value);
+                            pluginIds.Add(pluginId);
                         }
                         catch
                         {
@@ -212,13 +212,13 @@ namespace ZalleVan
                 return;
             }
             ZPackage zPackage = new ZPackage();
-            string text = Player.m_localPlayer.GetPlayerName();
+            string playerName = Player.m_localPlayer.GetPlayerName();
             long playerID = Player.m_localPlayer.GetPlayerID();
-            string text2 = ZNet.m_world.m_name.ToString();
+            string worldName = ZNet.m_world.m_name;
             // This builds the chat text: the player name, their id, a long notice, the world name
             // and then the caller's message, with no separators in between.
-            string text3 = string.Concat(text, " with an ID of: " + playerID, " has possibly logged onto your server and possibly used a hack or cheat. Their local-client added a line to the console which could possibly be text which is invisible when calling them out. This line is unmodified and is below this line. Keep in mind the text is either extremely small or is invisible text. Investigate them to see if they are likely to be using noclip/debugflight/ghostmode/god/freecam or another cheat to edit menu parameters, or it could be a false positive. Are they dead/avoiding you/suspicious from behind a wall and won't fight you to find if there may be a hack? Are they not using the console command \"Tell\"? Are they showing invisible text in a tell message? Take their name and submit them to the Valheim Community website for review if you so chose. The text they added to your console in red is as follows: ", text2, s);
-            zPackage.Write(text3);
+            string message = string.Concat(playerName, " with an ID of: " + playerID, " has possibly logged onto your server and possibly used a hack or cheat. Their local-client added a line to the console which could possibly be text which is invisible when calling them out. This line is unmodified and is below this line. Keep in mind the text is either extremely small or is invisible text. Investigate them to see if they are likely to be using noclip/debugflight/ghostmode/god/freecam or another cheat to edit menu parameters, or it could be a false positive. Are they dead/avoiding you/suspicious from behind a wall and won't fight you to find if there may be a hack? Are they not using the console command \"Tell\"? Are they showing invisible text in a tell message? Take their name and submit them to the Valheim Community website for review if you so chose. The text they added to your console in red is as follows: ", worldName, s);
+            zPackage.Write(message);
             // The message is routed to the server peer, which posts it to its webhook.
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RPC_SendMessage", new object[1] { zPackage });
         }
@@ -262,14 +262,12 @@ namespace ZalleVan
                 }
             }
 
-            Process[] array = Process.GetProcesses();
-            for (int i = 0; i < array.Length; i++)
+            foreach (Process process in Process.GetProcesses())
             {
-                Process process = array[i];
-                string text = process.ProcessName.ToLower();
+                string processName = process.ProcessName.ToLower();
                 // Process names are lowercased and matched as substrings, so a name that only
                 // contains one of these words also matches.
-                if (text.Contains("blockedprocess1") || text.Contains("blockedprocess2") || text.Contains("blockedprocess3") || text.Contains("blockedprocess4") || text.Contains("blockedprocess5"))
+                if (processName.Contains("blockedprocess1") || processName.Contains("blockedprocess2") || processName.Contains("blockedprocess3") || processName.Contains("blockedprocess4") || processName.Contains("blockedprocess5"))
                 {
                     MSG("Blocked process running: " + process.ProcessName);
                     detected = true;
