@@ -10,15 +10,11 @@ public abstract class RegTest
         try
         {
             Registry.SetValue("HKEY_CURRENT_USER\\Software\\ZalleVan", "RegistryTestKey", 0);
-            var regIsSuccessful = true;
-            
-            result = regIsSuccessful;
+            result = true;
         }
         catch (SecurityException)
         {
-            var regIsSuccessful = false;
-            
-            result = regIsSuccessful;
+            result = false;
         }
         return result;
     }

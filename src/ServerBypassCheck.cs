@@ -13,8 +13,7 @@ public partial class ServerBypassCheck
     public static void RPC_RequestSyncAntiCheat(long sender, ZPackage pkg)
     {
         Debug.Log("Received sync request");
-        bool flag = ZNet.instance.GetPeer(sender) != null;
-        if (flag)
+        if (ZNet.instance.GetPeer(sender) != null)
         {
             ZPackage zpackage = new ZPackage();
             string text = EnvMan.instance.m_debugTime.ToString();
@@ -43,8 +42,7 @@ public partial class ServerBypassCheck
     {
         Debug.Log("Received loaded DLL list");
         ZNetPeer zNetPeer = ZNet.instance.GetPeer(sender);
-        bool flag = zNetPeer != null;
-        if (flag)
+        if (zNetPeer != null)
         {
             ZPackage zpackage = new ZPackage();
             string text = pkg.ReadString().ToLower();
@@ -71,8 +69,7 @@ public partial class ServerBypassCheck
     
     public static void RPC_RequestBadRequestMsgAntiCheat(long sender, ZPackage pkg)
     {
-        bool flag = ZNet.instance.GetPeer(sender) != null;
-        if (flag)
+        if (ZNet.instance.GetPeer(sender) != null)
         {
             ZPackage zpackage = new ZPackage();
             zpackage.Write("Oh no..");

@@ -74,7 +74,6 @@ namespace ZalleVan
             logger = Logger;
             AntiCheatConfig.AntiCheatENABLED = Config.Bind("General", "AntiCheatENABLED", true, "Turns the anti-cheat on or off.");
             antiCheatEnabled = AntiCheatConfig.AntiCheatENABLED.Value;
-            Process[] processesByName = Process.GetProcessesByName("valheim");
             gameRootPath = Paths.GameRootPath;
             // Only the server creates the default settings files and reads them. On a client,
             // listDLL and link keep their initial values.
@@ -186,8 +185,7 @@ namespace ZalleVan
             style.normal.textColor = Color.magenta;
             style.hover.textColor = Color.magenta;
             style.alignment = TextAnchor.MiddleCenter;
-            string text = "";
-            text = ((!cheatDetected) ? "YOU HAVE BEEN BLOCKED FROM PLAYING ON THIS SERVER.\n\nContact Server Admin for Help.\n\n\"We wish you the best, and hope you can resolve your issue.\"" : "Your client computer is sending abnormal data to the server. You will no longer be allowed to play in this server from the console. Please turn off your menu mod or remove the mods. This has happened possible due to having too many mods installed on your client. Please find out which mod isn't being allowed by the server. This is extremely server specific. If this issue is a false positive, please report this to Weltera.");
+            string text = !cheatDetected ? "YOU HAVE BEEN BLOCKED FROM PLAYING ON THIS SERVER.\n\nContact Server Admin for Help.\n\n\"We wish you the best, and hope you can resolve your issue.\"" : "Your client computer is sending abnormal data to the server. You will no longer be allowed to play in this server from the console. Please turn off your menu mod or remove the mods. This has happened possible due to having too many mods installed on your client. Please find out which mod isn't being allowed by the server. This is extremely server specific. If this issue is a false positive, please report this to Weltera.";
             // The button fills the whole screen, so any click on the window quits the game.
             if (GUI.Button(new Rect(0f, 0f, Screen.width, Screen.height), text, style))
             {
@@ -220,7 +218,7 @@ namespace ZalleVan
             string message = string.Concat(playerName, " with an ID of: " + playerID, " has possibly logged onto your server and possibly used a hack or cheat. Their local-client added a line to the console which could possibly be text which is invisible when calling them out. This line is unmodified and is below this line. Keep in mind the text is either extremely small or is invisible text. Investigate them to see if they are likely to be using noclip/debugflight/ghostmode/god/freecam or another cheat to edit menu parameters, or it could be a false positive. Are they dead/avoiding you/suspicious from behind a wall and won't fight you to find if there may be a hack? Are they not using the console command \"Tell\"? Are they showing invisible text in a tell message? Take their name and submit them to the Valheim Community website for review if you so chose. The text they added to your console in red is as follows: ", worldName, s);
             zPackage.Write(message);
             // The message is routed to the server peer, which posts it to its webhook.
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RPC_SendMessage", new object[1] { zPackage });
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RPC_SendMessage", zPackage);
         }
 
         private void LateUpdate()
@@ -334,7 +332,7 @@ namespace ZalleVan
                 // Console cheats count only when cheats and the console are both enabled.
                 if (Console.m_instance.IsCheatsEnabled() && Console.m_instance.IsConsoleEnabled() && !modbypassedUser)
                 {
-                    MSG(string.Format("Console cheats enabled.", new object[0]));
+                    MSG("Console cheats enabled.");
                     detected = true;
                 }
                 // Both the console and chat input boxes are checked for each blocked command.
